@@ -7,19 +7,19 @@ public sealed class AccountLoginResult
     /// <summary>
     /// The factories guarantee that exactly one of the two arguments is non-null.
     /// </summary>
-    private AccountLoginResult(AuthResponse authentication, AccountPendingLogin? pendingLogin)
+    private AccountLoginResult(AuthSessionResponse authentication, AccountPendingLogin? pendingLogin)
     {
         Authentication = authentication;
         PendingLogin = pendingLogin;
     }
 
-    public AuthResponse? Authentication { get; }
+    public AuthSessionResponse? Authentication { get; }
     public AccountPendingLogin? PendingLogin { get; }
 
     public bool IsAuthenticated => Authentication is not null;
     public bool RequiresStepUp => PendingLogin is not null;
 
-    public static AccountLoginResult Authenticated(AuthResponse response)
+    public static AccountLoginResult Authenticated(AuthSessionResponse response)
         => new(response ?? throw new ArgumentNullException(nameof(response)), null);
 
     /// <summary>

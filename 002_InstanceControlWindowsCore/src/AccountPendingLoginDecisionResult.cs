@@ -10,18 +10,18 @@ namespace InstanceControl.Windows.Core;
 public sealed class AccountPendingLoginDecisionResult
 {
     private AccountPendingLoginDecisionResult(
-        AuthResponse? authentication,
+        AuthSessionResponse? authentication,
         AccountPendingLoginDecisionResponse? decision)
     {
         Authentication = authentication;
         Decision = decision;
     }
 
-    public AuthResponse? Authentication { get; }
+    public AuthSessionResponse? Authentication { get; }
 
     public AccountPendingLoginDecisionResponse? Decision { get; }
 
-    public static AccountPendingLoginDecisionResult Authenticated(AuthResponse response)
+    public static AccountPendingLoginDecisionResult Authenticated(AuthSessionResponse response)
     {
         // Rejecting null here lets ToString and callers tell the two cases apart by checking
         // Authentication alone.

@@ -14,7 +14,7 @@ public sealed class AccountRegistrationContinuationStatusResult
     private AccountRegistrationContinuationStatusResult(
         int? pollAfterSeconds,
         bool signInRequired,
-        AuthResponse? authentication)
+        AuthSessionResponse? authentication)
     {
         PollAfterSeconds = pollAfterSeconds;
         SignInRequired = signInRequired;
@@ -23,7 +23,7 @@ public sealed class AccountRegistrationContinuationStatusResult
 
     public int? PollAfterSeconds { get; }
     public bool SignInRequired { get; }
-    public AuthResponse? Authentication { get; }
+    public AuthSessionResponse? Authentication { get; }
 
     /// <summary>
     /// No range check on the delay, so zero or negative values reach the caller as given.
@@ -34,7 +34,7 @@ public sealed class AccountRegistrationContinuationStatusResult
     public static AccountRegistrationContinuationStatusResult RequireSignIn()
         => new(pollAfterSeconds: null, signInRequired: true, authentication: null);
 
-    public static AccountRegistrationContinuationStatusResult Authenticated(AuthResponse response)
+    public static AccountRegistrationContinuationStatusResult Authenticated(AuthSessionResponse response)
         => new(pollAfterSeconds: null, signInRequired: false, authentication: response ?? throw new ArgumentNullException(nameof(response)));
 
     /// <summary>

@@ -64,10 +64,10 @@ public sealed record WindowsCloneState
     public WindowsTransferPublicIdentity? LocalIdentity { get; init; }
 
     /// <summary>
-    /// Reports true only when a local identity exists and is valid with an ML-KEM-1024 key
+    /// Reports true only when a local identity exists and is valid with its pairing code
     /// required; a null identity reports false.
     /// </summary>
-    public bool IsAvailable => LocalIdentity?.IsValid(requireMlkem1024: true) ?? false;
+    public bool IsAvailable => LocalIdentity?.IsValid(requirePairingCode: true) ?? false;
 
     /// <summary>
     /// Starts as Empty rather than a default ImmutableArray, which would throw when enumerated or
