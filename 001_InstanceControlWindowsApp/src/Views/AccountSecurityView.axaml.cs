@@ -11,6 +11,8 @@ public partial class AccountSecurityView : UserControl
     {
         InitializeComponent();
         DataContext = viewModel;
+        // The sessions and events are read each time the page is opened.
+        AttachedToVisualTree += async (_, _) => await ViewModel.RefreshAccountSecurityAsync(CancellationToken.None);
     }
 
     /// <summary>

@@ -258,7 +258,8 @@ public partial class AuthenticationView : UserControl
 
     private async void OnRegistrationManualSignInClick(object? sender, RoutedEventArgs e)
     {
-        if (await ViewModel.ReturnToInitialSignInAfterCompletedRegistrationAsync(CancellationToken.None))
+        await ViewModel.UseManualSignInAsync(CancellationToken.None);
+        if (ViewModel.IsCredentialFormVisible)
         {
             ClearPasswordInputs();
             EmailTextBox.Focus();
@@ -335,7 +336,7 @@ public partial class AuthenticationView : UserControl
 
     private async void OnPendingApproveClick(object? sender, RoutedEventArgs e)
     {
-        await ViewModel.DecidePendingLoginAsync(isApproved: true, CancellationToken.None);
+        await ViewModel.DecidePendingLoginAsync(approve: true, CancellationToken.None);
         // Runs after the decision whatever its result, so the boxes and the view model's code are
         // left empty.
         ClearPendingConfirmationInput();
@@ -343,7 +344,7 @@ public partial class AuthenticationView : UserControl
 
     private async void OnPendingDenyClick(object? sender, RoutedEventArgs e)
     {
-        await ViewModel.DecidePendingLoginAsync(isApproved: false, CancellationToken.None);
+        await ViewModel.DecidePendingLoginAsync(approve: false, CancellationToken.None);
         ClearPendingConfirmationInput();
     }
 

@@ -1,0 +1,236 @@
+namespace InstanceControl.Windows.Core;
+
+/// <summary>
+/// The bridge behind the app: one immutable <see cref="BridgeAppState"/>, replaced with `with` and
+/// raised through <see cref="StateChanged"/> from any thread. This part holds the start, sign-in,
+/// session restore and sign-out.
+/// </summary>
+public sealed partial class BridgeController :
+    IBridgeController,
+    IAccountPasswordRecoveryController,
+    IAccountRegistrationContinuationController,
+    IAccountLoginStepUpController,
+    IAsyncDisposable
+{
+    private readonly object _gate = new();
+    private readonly AccountApiClient _api;
+    private readonly SavedSessionStore _sessions;
+    private readonly SemaphoreSlim _refreshGate = new(1, 1);
+    private BridgeAppState _state = BridgeAppState.Initial;
+    private AuthSessionResponse? _session;
+
+    public BridgeController(AccountApiClient api, SavedSessionStore sessions, BridgeDeviceState device)
+    {
+        _api = api;
+        _sessions = sessions;
+        Device = device;
+        _state = _state with { Device = device };
+    }
+
+    public BridgeDeviceState Device { get; }
+
+    public BridgeAppState State
+    {
+        get { lock (_gate) return _state; }
+    }
+
+    public event EventHandler<BridgeAppState>? StateChanged;
+
+    public async Task StartAsync(CancellationToken cancellationToken = default)
+    {
+        var saved = _sessions.Load();
+        if (saved?.RefreshToken is { } refreshToken)
+        {
+            try
+            {
+                await CompleteSignInAsync(await _api.RefreshAsync(refreshToken, cancellationToken), cancellationToken);
+            }
+            catch (AccountApiException exception)
+            {
+                // A refused session is forgotten; one the service could not answer for is kept.
+                if (exception.Kind != AccountApiErrorKind.Transport)
+                    _sessions.Clear();
+                SignedOut(exception.Kind == AccountApiErrorKind.Transport ? exception.Message : null);
+            }
+        }
+
+        Update(state => state with { IsCheckingAuthentication = false });
+        _ = RefreshLegalDocumentsAsync(CancellationToken.None);
+    }
+
+    public async Task StopAsync(CancellationToken cancellationToken = default)
+    {
+        CancelAccountWork();
+        await StopProductServicesAsync();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await StopAsync();
+        _api.Dispose();
+    }
+
+    public async Task SignInAsync(string email, string password, CancellationToken cancellationToken = default)
+    {
+        Update(state => state with { IsBusy = true, ErrorMessage = null, AuthenticationErrorKind = null });
+        try
+        {
+            var result = await _api.SignInAsync(email, password, Device, cancellationToken);
+            if (result.Authentication is { } session)
+                await CompleteSignInAsync(session, cancellationToken);
+            else
+                StartPendingLogin(result.PendingLogin!);
+        }
+        catch (AccountApiException exception)
+        {
+            Update(state => state with { ErrorMessage = exception.Message, AuthenticationErrorKind = exception.Kind });
+        }
+        finally
+        {
+            Update(state => state with { IsBusy = false });
+        }
+    }
+
+    public async Task SignOutAsync(CancellationToken cancellationToken = default)
+    {
+        Update(state => state with { IsBusy = true });
+        await StopProductServicesAsync();
+        try
+        {
+            if (_session is not null)
+                await _api.SignOutAsync(cancellationToken);
+        }
+        catch (AccountApiException)
+        {
+            // The session ends here whether or not the service could be told.
+        }
+        _sessions.Clear();
+        SignedOut(null);
+    }
+
+    /// <summary>Signed in: the session is kept, the account's access is read, and a granted account starts its services.</summary>
+    private async Task CompleteSignInAsync(AuthSessionResponse session, CancellationToken cancellationToken)
+    {
+        CancelAccountWork();
+        _session = session;
+        _api.AccessToken = session.AccessToken;
+        _sessions.Save(session);
+        var access = await _api.GetAccessAsync(cancellationToken);
+        Update(state => state with
+        {
+            IsAuthenticated = true,
+            IsCheckingAuthentication = false,
+            AccountAccess = access.Access,
+            ErrorMessage = null,
+            AuthenticationErrorKind = null,
+            PendingLogin = null,
+            RegistrationActivation = null,
+        });
+        await ApplyAccessAsync(access.Access);
+    }
+
+    private async Task ApplyAccessAsync(AccountAccessStatus access)
+    {
+        if (access.AccessGranted)
+            await StartProductServicesAsync();
+        else if (access.LegalReview.Required)
+            await RefreshLegalDocumentsAsync(CancellationToken.None);
+    }
+
+    /// <summary>Back to the sign-in form; the legal documents and the device stay.</summary>
+    private void SignedOut(string? message)
+    {
+        CancelAccountWork();
+        _session = null;
+        _api.AccessToken = null;
+        Update(state => BridgeAppState.Initial with
+        {
+            IsCheckingAuthentication = false,
+            Device = state.Device,
+            ErrorMessage = message,
+            LegalDocuments = state.LegalDocuments,
+            LegalDocumentDisplayState = state.LegalDocumentDisplayState,
+            LegalDocumentsMessage = state.LegalDocumentsMessage,
+            LegalDocumentsRevision = state.LegalDocumentsRevision,
+        });
+    }
+
+    /// <summary>
+    /// Runs an account call with a fresh access token: an expiring token is refreshed first, and a
+    /// refused one is refreshed once; a session the service no longer knows signs this app out.
+    /// </summary>
+    private async Task<T> AuthorizedAsync<T>(Func<CancellationToken, Task<T>> call, CancellationToken cancellationToken)
+    {
+        var session = _session ?? throw new AccountApiException(AccountApiErrorKind.Unauthorized, "Sign in first.");
+        if (session.ExpiresAt - DateTimeOffset.UtcNow < TimeSpan.FromMinutes(1))
+            await RefreshSessionAsync(session, cancellationToken);
+        try
+        {
+            return await call(cancellationToken);
+        }
+        catch (AccountApiException exception) when (exception.Kind == AccountApiErrorKind.Unauthorized && _session is { } current)
+        {
+            await RefreshSessionAsync(current, cancellationToken);
+            return await call(cancellationToken);
+        }
+    }
+
+    private async Task RefreshSessionAsync(AuthSessionResponse expired, CancellationToken cancellationToken)
+    {
+        await _refreshGate.WaitAsync(cancellationToken);
+        try
+        {
+            if (!ReferenceEquals(_session, expired))
+                return;
+            try
+            {
+                var session = await _api.RefreshAsync(expired.RefreshToken ?? string.Empty, cancellationToken);
+                _session = session;
+                _api.AccessToken = session.AccessToken;
+                _sessions.Save(session);
+            }
+            catch (AccountApiException exception) when (exception.Kind is AccountApiErrorKind.Unauthorized or AccountApiErrorKind.Rejected)
+            {
+                await StopProductServicesAsync();
+                _sessions.Clear();
+                SignedOut("Your session has ended. Sign in again.");
+                throw;
+            }
+        }
+        finally
+        {
+            _refreshGate.Release();
+        }
+    }
+
+    private void Update(Func<BridgeAppState, BridgeAppState> change)
+    {
+        BridgeAppState next;
+        lock (_gate)
+        {
+            next = change(_state);
+            if (ReferenceEquals(next, _state))
+                return;
+            _state = next;
+            // Raised inside the gate so that listeners see the states in order.
+            StateChanged?.Invoke(this, next);
+        }
+    }
+}
+
+public sealed partial class BridgeController
+{
+    /// <summary>The real controller with its real collaborators, kept in the given data folder.</summary>
+    public static BridgeController Create(string dataFolder, string applicationVersion, Uri accountServiceAddress)
+    {
+        var files = new AtomicFileStore();
+        var cryptor = new DpapiProtectedDataCryptor();
+        var device = DeviceIdentity.Describe(
+            DeviceIdentity.LoadOrCreateDeviceId(Path.Combine(dataFolder, "device-id"), files),
+            applicationVersion);
+        return new BridgeController(
+            new AccountApiClient(accountServiceAddress),
+            new SavedSessionStore(Path.Combine(dataFolder, "Bridge", "session.v1.bin"), cryptor, files),
+            device);
+    }
+}
