@@ -1,0 +1,83 @@
+using System.Net.Http.Json;
+using InstanceControl.Stubs.AccountApi;
+using InstanceControl.Windows.Core;
+using Microsoft.AspNetCore.Builder;
+
+namespace InstanceControl.Windows.Tests;
+
+/// <summary>The account service stand-in hosted on 127.0.0.1 for one test, with data folders for the app.</summary>
+internal sealed class StubHost : IAsyncDisposable
+{
+    public const string Email = "user@example.com";
+    public const string Password = "correct-horse-battery-staple";
+
+    private readonly List<string> _folders = [];
+    private readonly List<BridgeController> _controllers = [];
+    private WebApplication _app = null!;
+
+    public StubState State => _app.State();
+    public Uri Address { get; private set; } = null!;
+    public HttpClient Http { get; } = new();
+
+    public static async Task<StubHost> StartAsync(AccountApiStubOptions? options = null)
+    {
+        var host = new StubHost();
+        host._app = AccountApiStub.Build("http://127.0.0.1:0", options ?? new AccountApiStubOptions { Accounts = [(Email, Password)], PollAfterSeconds = 1 });
+        await host._app.StartAsync();
+        host.Address = new Uri(host._app.Urls.First() + "/");
+        return host;
+    }
+
+    public string NewFolder()
+    {
+        var folder = Directory.CreateTempSubdirectory("icw-data-").FullName;
+        _folders.Add(folder);
+        return folder;
+    }
+
+    /// <summary>The controller as the app creates it, for a data folder (a device).</summary>
+    public BridgeController Controller(string? folder = null, Uri? address = null)
+    {
+        var controller = BridgeController.Create(folder ?? NewFolder(), "1.0.0", address ?? Address);
+        _controllers.Add(controller);
+        return controller;
+    }
+
+    public async Task<BridgeController> SignedInAsync(string? folder = null)
+    {
+        var controller = Controller(folder);
+        await controller.StartAsync();
+        await controller.SignInAsync(Email, Password);
+        Assert.True(controller.State.ProductAccessGranted, controller.State.ErrorMessage);
+        return controller;
+    }
+
+    public OutboxMail LastMail(string to) => State.Outbox.Last(mail => mail.To == to);
+
+    public Task OpenAsync(string link) => Http.GetStringAsync(link);
+
+    public Task PublishAsync(string kind, string version) =>
+        Http.PostAsync(new Uri(Address, $"stub/legal/{kind}/publish?version={version}"), null);
+
+    public async Task StopServiceAsync() => await _app.StopAsync();
+
+    public static async Task EventuallyAsync(Func<bool> condition, int seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The expected state did not arrive in time.");
+            await Task.Delay(50);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var controller in _controllers)
+            await controller.StopAsync();
+        await _app.DisposeAsync();
+        Http.Dispose();
+        foreach (var folder in _folders)
+            Directory.Delete(folder, recursive: true);
+    }
+}
