@@ -18,10 +18,7 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            _controller = BridgeController.Create(
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "InstanceControl"),
-                ApplicationVersion(),
-                AccountApiClient.BaseAddressFromEnvironment());
+            _controller = BridgeController.Create(BridgeControllerSettings.FromEnvironment(ApplicationVersion()));
             _mainWindow = new MainWindow(_controller, () => RequestQuitAsync(desktop));
             desktop.MainWindow = _mainWindow;
             _mainWindow.Show();

@@ -19,10 +19,19 @@ public sealed partial class BridgeController :
     private BridgeAppState _state = BridgeAppState.Initial;
     private AuthSessionResponse? _session;
 
-    public BridgeController(AccountApiClient api, SavedSessionStore sessions, BridgeDeviceState device)
+    public BridgeController(
+        AccountApiClient api,
+        SavedSessionStore sessions,
+        BridgeDeviceState device,
+        ILocalBridgeStateStore localState,
+        DiscoveryAgentClient agent,
+        DeviceSyncOptions syncOptions)
     {
         _api = api;
         _sessions = sessions;
+        _localState = localState;
+        _agent = agent;
+        _syncOptions = syncOptions;
         Device = device;
         _state = _state with { Device = device };
     }
@@ -218,19 +227,61 @@ public sealed partial class BridgeController :
     }
 }
 
+/// <summary>Where the controller keeps its data and finds the service and the outside programs.</summary>
+public sealed record BridgeControllerSettings(
+    string DataFolder,
+    string StatePath,
+    string ApplicationVersion,
+    Uri AccountServiceAddress,
+    AgentProcessStartInfo Agent)
+{
+    /// <summary>The setting that holds the discovery agent's command line.</summary>
+    public const string AgentCommandVariable = "INSTANCE_CONTROL_AGENT_COMMAND";
+
+    public DiscoveryAgentOptions AgentOptions { get; init; } = new();
+    public DeviceSyncOptions SyncOptions { get; init; } = new();
+
+    /// <summary>The app's settings: the environment, with defaults for a real install.</summary>
+    public static BridgeControllerSettings FromEnvironment(string applicationVersion)
+    {
+        var statePath = LocalBridgeStateStore.DefaultPath();
+        return new BridgeControllerSettings(
+            Path.GetDirectoryName(Path.GetDirectoryName(statePath))!,
+            statePath,
+            applicationVersion,
+            AccountApiClient.BaseAddressFromEnvironment(),
+            CommandFromEnvironment(AgentCommandVariable, "InstanceControl.DiscoveryAgent.exe"));
+    }
+
+    /// <summary>A command line from a setting (words split at spaces, "quoted" words kept whole), or the default program beside the app.</summary>
+    public static AgentProcessStartInfo CommandFromEnvironment(string variable, string defaultProgram)
+    {
+        var value = Environment.GetEnvironmentVariable(variable);
+        var words = string.IsNullOrWhiteSpace(value)
+            ? [Path.Combine(AppContext.BaseDirectory, defaultProgram)]
+            : System.Text.RegularExpressions.Regex.Matches(value, "\"([^\"]*)\"|(\\S+)")
+                .Select(match => match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value)
+                .ToArray();
+        return new AgentProcessStartInfo(words[0], AppContext.BaseDirectory, words[1..], new Dictionary<string, string>());
+    }
+}
+
 public sealed partial class BridgeController
 {
-    /// <summary>The real controller with its real collaborators, kept in the given data folder.</summary>
-    public static BridgeController Create(string dataFolder, string applicationVersion, Uri accountServiceAddress)
+    /// <summary>The real controller with its real collaborators.</summary>
+    public static BridgeController Create(BridgeControllerSettings settings)
     {
         var files = new AtomicFileStore();
         var cryptor = new DpapiProtectedDataCryptor();
         var device = DeviceIdentity.Describe(
-            DeviceIdentity.LoadOrCreateDeviceId(Path.Combine(dataFolder, "device-id"), files),
-            applicationVersion);
+            DeviceIdentity.LoadOrCreateDeviceId(Path.Combine(settings.DataFolder, "device-id"), files),
+            settings.ApplicationVersion);
         return new BridgeController(
-            new AccountApiClient(accountServiceAddress),
-            new SavedSessionStore(Path.Combine(dataFolder, "Bridge", "session.v1.bin"), cryptor, files),
-            device);
+            new AccountApiClient(settings.AccountServiceAddress),
+            new SavedSessionStore(Path.Combine(settings.DataFolder, "Bridge", "session.v1.bin"), cryptor, files),
+            device,
+            new LocalBridgeStateStore(settings.StatePath, cryptor, files),
+            new DiscoveryAgentClient(settings.Agent, settings.AgentOptions),
+            settings.SyncOptions);
     }
 }

@@ -35,12 +35,38 @@ internal sealed class StubHost : IAsyncDisposable
         return folder;
     }
 
+    /// <summary>The folder that the discovery agent stand-in scans.</summary>
+    public string InstancesFolder { get; } = Directory.CreateTempSubdirectory("icw-instances-").FullName;
+
     /// <summary>The controller as the app creates it, for a data folder (a device).</summary>
-    public BridgeController Controller(string? folder = null, Uri? address = null)
+    public BridgeController Controller(string? folder = null, Uri? address = null, AgentProcessStartInfo? agent = null, DeviceSyncOptions? sync = null)
     {
-        var controller = BridgeController.Create(folder ?? NewFolder(), "1.0.0", address ?? Address);
+        folder ??= NewFolder();
+        var controller = BridgeController.Create(new BridgeControllerSettings(
+            folder,
+            Path.Combine(folder, "Bridge", "state.v1.json"),
+            "1.0.0",
+            address ?? Address,
+            agent ?? Agent())
+        {
+            AgentOptions = new DiscoveryAgentOptions { InitialRestartDelay = TimeSpan.FromMilliseconds(10), MaxRestartAttempts = 2 },
+            SyncOptions = sync ?? new DeviceSyncOptions(),
+        });
         _controllers.Add(controller);
         return controller;
+    }
+
+    /// <summary>The discovery agent stand-in, scanning <see cref="InstancesFolder"/>.</summary>
+    public AgentProcessStartInfo Agent() => new(
+        "dotnet",
+        AppContext.BaseDirectory,
+        [Path.Combine(AppContext.BaseDirectory, "DiscoveryAgent.dll")],
+        new Dictionary<string, string> { ["DISCOVERY_AGENT_STUB_ROOT"] = InstancesFolder });
+
+    public void AddInstance(string name, string settings = "{}")
+    {
+        Directory.CreateDirectory(Path.Combine(InstancesFolder, name));
+        File.WriteAllText(Path.Combine(InstancesFolder, name, "instance.json"), settings);
     }
 
     public async Task<BridgeController> SignedInAsync(string? folder = null)
@@ -77,7 +103,7 @@ internal sealed class StubHost : IAsyncDisposable
             await controller.StopAsync();
         await _app.DisposeAsync();
         Http.Dispose();
-        foreach (var folder in _folders)
+        foreach (var folder in _folders.Append(InstancesFolder).Where(Directory.Exists))
             Directory.Delete(folder, recursive: true);
     }
 }
