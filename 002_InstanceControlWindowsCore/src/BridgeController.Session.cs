@@ -200,9 +200,10 @@ public sealed partial class BridgeController :
             }
             catch (AccountApiException exception) when (exception.Kind is AccountApiErrorKind.Unauthorized or AccountApiErrorKind.Rejected)
             {
-                await StopProductServicesAsync();
                 _sessions.Clear();
                 SignedOut("Your session has ended. Sign in again.");
+                // Not awaited: this may run inside one of the services being stopped.
+                _ = StopProductServicesAsync();
                 throw;
             }
         }

@@ -55,6 +55,7 @@ public static class AccountApiStub
         var app = builder.Build();
         AuthEndpoints.Map(app);
         AccountEndpoints.Map(app);
+        DeviceEndpoints.Map(app);
         return app;
     }
 
