@@ -44,14 +44,15 @@ public sealed record AccountApiStubOptions
 
 public static class AccountApiStub
 {
-    public static WebApplication Build(string url, AccountApiStubOptions options)
+    /// <param name="state">The state of an earlier run to serve again (a restart); null starts empty.</param>
+    public static WebApplication Build(string url, AccountApiStubOptions options, StubState? state = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.ConfigureHttpJsonOptions(json =>
             json.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
-        builder.Services.AddSingleton(new StubState(options));
+        builder.Services.AddSingleton(state ?? new StubState(options));
         var app = builder.Build();
         AuthEndpoints.Map(app);
         AccountEndpoints.Map(app);

@@ -1,7 +1,9 @@
 // Stand-in for the discovery agent, an outside program: it speaks the agent's JSON line protocol on
 // standard input and output and "discovers" instances in one folder that its own setting names
-// (DISCOVERY_AGENT_STUB_ROOT, default ./instances). Each subfolder is an instance; an optional
-// instance.json in it sets displayName, product, kind, status and port.
+// (DISCOVERY_AGENT_STUB_ROOT, default ./instances), standing in for all local fixed drives. Each
+// subfolder holding an instance.json is an instance; that file may set displayName, product, kind
+// and port. The instance is running when its port accepts a connection on 127.0.0.1.
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -60,26 +62,29 @@ JsonObject Scan()
     var instances = new JsonArray();
     foreach (var folder in Directory.GetDirectories(root).Order(StringComparer.Ordinal))
     {
+        if (!File.Exists(Path.Combine(folder, "instance.json")))
+            continue;
         JsonNode? settings = null;
         var settingsPath = Path.Combine(folder, "instance.json");
         try
         {
-            settings = File.Exists(settingsPath) ? JsonNode.Parse(File.ReadAllText(settingsPath)) : null;
+            settings = JsonNode.Parse(File.ReadAllText(settingsPath));
         }
         catch (JsonException)
         {
         }
 
+        int? port = settings?["port"] is JsonValue portValue && portValue.TryGetValue<int>(out var number) ? number : null;
         var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal).Select(path => new FileInfo(path)).ToArray();
         var content = string.Join('\n', files.Select(file => $"{Path.GetRelativePath(folder, file.FullName)}|{file.Length}|{file.LastWriteTimeUtc:O}"));
         instances.Add(new JsonObject
         {
             ["instanceId"] = Hash(Path.GetFileName(folder))[..16],
-            ["displayName"] = settings?["displayName"]?.GetValue<string>() ?? Path.GetFileName(folder),
-            ["product"] = settings?["product"]?.GetValue<string>() ?? "policyCenter",
-            ["kind"] = settings?["kind"]?.GetValue<string>() ?? "server",
-            ["status"] = settings?["status"]?.GetValue<string>() ?? "stopped",
-            ["port"] = settings?["port"]?.GetValue<int>(),
+            ["displayName"] = Text(settings, "displayName") ?? Path.GetFileName(folder),
+            ["product"] = Text(settings, "product") ?? "policyCenter",
+            ["kind"] = Text(settings, "kind") ?? "server",
+            ["status"] = port is { } open && Listening(open) ? "running" : "stopped",
+            ["port"] = port,
             ["sizeBytes"] = files.Sum(file => file.Length),
             ["contentFingerprint"] = Hash(content),
             ["snapshotRevision"] = 1,
@@ -104,9 +109,25 @@ JsonObject Scan()
         ["fingerprint"] = fingerprint,
         ["capabilities"] = new JsonObject { ["instanceDiscovery"] = true, ["processInspection"] = false },
         ["discovery"] = new JsonObject { ["coverage"] = "configured_roots", ["processVisibility"] = "none", ["sizeState"] = "measured", ["warningCodes"] = new JsonArray() },
-        ["scanRoots"] = new JsonArray(root),
+        ["scanRoots"] = new JsonArray(),
         ["instances"] = instances,
     };
+}
+
+static string? Text(JsonNode? settings, string name) =>
+    settings?[name] is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
+
+static bool Listening(int port)
+{
+    try
+    {
+        using var client = new TcpClient();
+        return client.ConnectAsync("127.0.0.1", port).Wait(TimeSpan.FromMilliseconds(300)) && client.Connected;
+    }
+    catch (AggregateException)
+    {
+        return false;
+    }
 }
 
 static string Hash(string value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();

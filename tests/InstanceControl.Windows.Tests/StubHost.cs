@@ -87,6 +87,15 @@ internal sealed class StubHost : IAsyncDisposable
 
     public async Task StopServiceAsync() => await _app.StopAsync();
 
+    /// <summary>Serves the same state again on the same address, as a restarted service would.</summary>
+    public async Task RestartServiceAsync()
+    {
+        var state = State;
+        await _app.DisposeAsync();
+        _app = AccountApiStub.Build(Address.ToString().TrimEnd('/'), state.Options, state);
+        await _app.StartAsync();
+    }
+
     public static async Task EventuallyAsync(Func<bool> condition, int seconds = 10)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);

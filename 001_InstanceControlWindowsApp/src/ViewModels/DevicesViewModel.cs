@@ -12,16 +12,16 @@ namespace InstanceControl.Windows.App.ViewModels;
 public sealed partial class DevicesViewModel : ObservableObject
 {
     private readonly IBridgeController _controller;
-    private readonly Action<string> _openFolder;
+    private readonly TimeProvider _clock;
     private BridgeAppState _state = BridgeAppState.Initial;
     private bool _isSigningOut;
     private string? _pageMessage;
 
-    /// <param name="openFolder">Opens a local folder; null opens it with the system shell.</param>
-    public DevicesViewModel(IBridgeController controller, Action<string>? openFolder)
+    /// <param name="clock">The clock for the relative last-synced text; null uses the system clock.</param>
+    public DevicesViewModel(IBridgeController controller, TimeProvider? clock)
     {
         _controller = controller;
-        _openFolder = openFolder ?? OpenWithShell;
+        _clock = clock ?? TimeProvider.System;
     }
 
     public ObservableCollection<InstanceRowViewModel> Instances { get; } = [];
@@ -54,7 +54,7 @@ public sealed partial class DevicesViewModel : ObservableObject
         {
             if (_state.LastSyncAt is not { } lastSync)
                 return AppStrings.NotSyncedYet;
-            var age = DateTimeOffset.UtcNow - lastSync;
+            var age = _clock.GetUtcNow() - lastSync;
             return age.TotalSeconds < 10 ? AppStrings.LastSyncedJustNow
                 : age.TotalSeconds < 60 ? AppStrings.LastSyncedSecondsAgo((int)age.TotalSeconds)
                 : age.TotalMinutes < 60 ? AppStrings.LastSyncedMinutesAgo((int)age.TotalMinutes)
@@ -121,7 +121,8 @@ public sealed partial class DevicesViewModel : ObservableObject
             return;
         try
         {
-            _openFolder(row.LocalPath);
+            // The system's file manager opens the folder.
+            Process.Start(new ProcessStartInfo(row.LocalPath) { UseShellExecute = true })?.Dispose();
             PageMessage = null;
         }
         catch (Exception)
@@ -204,7 +205,4 @@ public sealed partial class DevicesViewModel : ObservableObject
     }
 
     partial void ApplyCloneState(BridgeAppState state);
-
-    private static void OpenWithShell(string path) =>
-        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
 }

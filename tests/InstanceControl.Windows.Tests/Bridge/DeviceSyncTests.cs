@@ -70,7 +70,7 @@ public sealed class DeviceSyncTests
     }
 
     [Fact]
-    public async Task LostServiceShowsOfflineAndCountsFailures()
+    public async Task LostServiceShowsOfflineCountsFailuresAndRecovers()
     {
         await using var host = await StubHost.StartAsync();
         var controller = await SignedInAsync(host, Fast);
@@ -84,5 +84,9 @@ public sealed class DeviceSyncTests
         Assert.True(page.IsOffline);
         Assert.Contains(App.Resources.AppStrings.NetworkUnavailableDescription, page.ConnectionDetail);
         Assert.True(controller.State.IsAuthenticated);
+
+        await host.RestartServiceAsync();
+        await StubHost.EventuallyAsync(() => controller.State.Sync.Status == BridgeSyncStatus.Active);
+        Assert.Equal(0, controller.State.Sync.ConsecutiveFailures);
     }
 }

@@ -13,35 +13,55 @@ public sealed class DiscoveryTests
     public async Task SignedInDeviceShowsDiscoveredInstancesRescansAndRetainsTheResult()
     {
         await using var host = await StubHost.StartAsync();
-        host.AddInstance("claims", """{"displayName":"Claims QA","product":"claimCenter","status":"running","port":8080}""");
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        host.AddInstance("claims", $$"""{"displayName":"Claims QA","product":"claimCenter","port":{{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}}}""");
+        host.AddInstance("billing", """{"port":1}""");
         var folder = host.NewFolder();
         var controller = await host.SignedInAsync(folder);
         var page = new DevicesViewModel(controller, null);
         controller.StateChanged += (_, state) => page.ApplyState(state);
         await ReadyAsync(controller);
 
-        var claims = Assert.Single(controller.State.Instances);
-        Assert.Equal("Claims QA", claims.DisplayName);
+        Assert.Equal(2, page.Instances.Count);
+        var claims = controller.State.Instances.Single(instance => instance.DisplayName == "Claims QA");
         Assert.Equal(Path.Combine(host.InstancesFolder, "claims"), claims.LocalPath);
         Assert.DoesNotContain("localPath", JsonSerializer.Serialize(claims), StringComparison.OrdinalIgnoreCase);
-        Assert.Equal(host.InstancesFolder, Assert.Single(controller.State.ScanRoots));
+        Directory.CreateDirectory(Path.Combine(host.InstancesFolder, "not-an-instance"));
 
         host.AddInstance("policy");
         await page.RescanAsync();
-        await StubHost.EventuallyAsync(() => page.Instances.Count == 2);
+        await StubHost.EventuallyAsync(() => page.Instances.Count == 3);
         Assert.Equal(1, page.Instances.Count(row => row.IsRunning));
 
         await controller.StopAsync();
         Assert.Equal(BridgeDiscoveryStatus.Stopped, controller.State.Discovery.Status);
-        Directory.Delete(host.InstancesFolder, recursive: true);
         var restarted = host.Controller(folder);
+        var restartedPage = new DevicesViewModel(restarted, null);
+        restarted.StateChanged += (_, state) => restartedPage.ApplyState(state);
         await restarted.StartAsync();
-        Assert.Equal(2, restarted.State.Instances.Length);
-        Assert.True(restarted.State.Discovery.IsStale);
+        Assert.Equal(3, restarted.State.Instances.Length);
+        Assert.All(restartedPage.Instances, row => Assert.True(row.IsStale));
         await ReadyAsync(restarted);
-        Assert.Equal(BridgeDiscoveryStatus.Failed, restarted.State.Discovery.Status);
-        Assert.True(restarted.State.Discovery.IsStale);
-        Assert.Equal(2, restarted.State.Instances.Length);
+        Assert.Equal(BridgeDiscoveryStatus.Ready, restarted.State.Discovery.Status);
+        Assert.All(restartedPage.Instances, row => Assert.False(row.IsStale));
+    }
+
+    [Fact]
+    public async Task FailedScanKeepsTheRowsMarkedStale()
+    {
+        await using var host = await StubHost.StartAsync();
+        host.AddInstance("claims");
+        var controller = await host.SignedInAsync();
+        await ReadyAsync(controller);
+
+        Directory.Delete(host.InstancesFolder, recursive: true);
+        await controller.RescanAsync();
+
+        await StubHost.EventuallyAsync(() => controller.State.Discovery.Status == BridgeDiscoveryStatus.Failed);
+        Assert.True(controller.State.Discovery.IsStale);
+        Assert.Single(controller.State.Instances);
+        Assert.Equal("The scan folder is not available.", controller.State.Discovery.Message);
     }
 
     [Fact]
@@ -64,6 +84,7 @@ public sealed class DiscoveryTests
         { "/bin/sh", "exit 0", BridgeDiscoveryStatus.StartFailed },
         { "/bin/sh", "read hello; echo '{\"type\":\"hello\",\"protocolVersion\":2}'", BridgeDiscoveryStatus.Failed },
         { "/bin/sh", "read hello; head -c 1100000 /dev/zero | tr '\\0' a; echo", BridgeDiscoveryStatus.Failed },
+        { "/bin/sh", "read hello; echo 'not json'", BridgeDiscoveryStatus.Failed },
     };
 
     [Theory]
