@@ -10,6 +10,8 @@ export INSTANCE_CONTROL_ACCOUNT_API_URL="http://127.0.0.1:${ACCOUNT_STUB_PORT}/"
 export INSTANCE_CONTROL_AGENT_COMMAND="${INSTANCE_CONTROL_AGENT_COMMAND:-dotnet $PWD/stubs/DiscoveryAgent/bin/Debug/net10.0/DiscoveryAgent.dll}"
 export DISCOVERY_AGENT_STUB_ROOT="${DISCOVERY_AGENT_STUB_ROOT:-$PWD/stubs/DiscoveryAgent/instances}"
 mkdir -p "$DISCOVERY_AGENT_STUB_ROOT"
+export INSTANCE_CONTROL_CLONE_WORKER_COMMAND="${INSTANCE_CONTROL_CLONE_WORKER_COMMAND:-dotnet $PWD/stubs/CloneWorker/bin/Debug/net10.0/CloneWorker.dll}"
+export CLONE_WORKER_STUB_DATA="${CLONE_WORKER_STUB_DATA:-${XDG_DATA_HOME:-$HOME/.local/share}/InstanceControl/clone-worker}"
 if ! curl -sf "${INSTANCE_CONTROL_ACCOUNT_API_URL}v1/legal/documents" >/dev/null; then
   nohup dotnet stubs/AccountApi/bin/Debug/net10.0/AccountApi.dll >stubs/AccountApi/stub.log 2>&1 &
   echo "account service stand-in: pid $!, mail and log in stubs/AccountApi/stub.log"

@@ -36,7 +36,10 @@ public sealed partial class BridgeController
                 IsScanning = true,
             });
             var token = _productWork.Token;
-            _productTasks = Task.WhenAll(Task.Run(() => DiscoveryLoopAsync(token)), StartDeviceServicesAsync(token));
+            _productTasks = Task.WhenAll(
+                Task.Run(() => DiscoveryLoopAsync(token)),
+                Task.Run(() => StartDeviceServicesAsync(token)),
+                Task.Run(() => RunCloneCoordinatorAsync(token)));
         }
         finally
         {
@@ -61,6 +64,7 @@ public sealed partial class BridgeController
             }
             await _agent.StopAsync();
             await StopDeviceServicesAsync();
+            StopCloneCoordinator();
             Update(state => state with
             {
                 Discovery = new BridgeDiscoveryState(BridgeDiscoveryStatus.Stopped, null!, false),

@@ -25,8 +25,12 @@ public sealed partial class BridgeController :
         BridgeDeviceState device,
         ILocalBridgeStateStore localState,
         DiscoveryAgentClient agent,
-        DeviceSyncOptions syncOptions)
+        DeviceSyncOptions syncOptions,
+        WindowsCloneWorkerClient cloneWorker,
+        string cloneFolder)
     {
+        _cloneWorker = cloneWorker;
+        _cloneFolder = cloneFolder;
         _api = api;
         _sessions = sessions;
         _localState = localState;
@@ -234,10 +238,14 @@ public sealed record BridgeControllerSettings(
     string StatePath,
     string ApplicationVersion,
     Uri AccountServiceAddress,
-    AgentProcessStartInfo Agent)
+    AgentProcessStartInfo Agent,
+    AgentProcessStartInfo CloneWorker)
 {
     /// <summary>The setting that holds the discovery agent's command line.</summary>
     public const string AgentCommandVariable = "INSTANCE_CONTROL_AGENT_COMMAND";
+
+    /// <summary>The setting that holds the clone worker's command line.</summary>
+    public const string CloneWorkerCommandVariable = "INSTANCE_CONTROL_CLONE_WORKER_COMMAND";
 
     public DiscoveryAgentOptions AgentOptions { get; init; } = new();
     public DeviceSyncOptions SyncOptions { get; init; } = new();
@@ -251,7 +259,8 @@ public sealed record BridgeControllerSettings(
             statePath,
             applicationVersion,
             AccountApiClient.BaseAddressFromEnvironment(),
-            CommandFromEnvironment(AgentCommandVariable, "InstanceControl.DiscoveryAgent.exe"));
+            CommandFromEnvironment(AgentCommandVariable, "InstanceControl.DiscoveryAgent.exe"),
+            CommandFromEnvironment(CloneWorkerCommandVariable, "InstanceControl.CloneWorker.exe"));
     }
 
     /// <summary>A command line from a setting (words split at spaces, "quoted" words kept whole), or the default program beside the app.</summary>
@@ -283,6 +292,8 @@ public sealed partial class BridgeController
             device,
             new LocalBridgeStateStore(settings.StatePath, cryptor, files),
             new DiscoveryAgentClient(settings.Agent, settings.AgentOptions),
-            settings.SyncOptions);
+            settings.SyncOptions,
+            new WindowsCloneWorkerClient(settings.CloneWorker),
+            Path.Combine(settings.DataFolder, "Clones"));
     }
 }

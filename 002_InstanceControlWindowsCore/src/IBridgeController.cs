@@ -34,6 +34,18 @@ public interface IBridgeController
     Task RevokeOtherAccountSessionsAsync(CancellationToken cancellationToken = default);
 
     Task RevokeAllAccountSessionsAsync(CancellationToken cancellationToken = default);
+
+    Task RefreshCloneRequestsAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>Accepts a request of which this PC is the source, with the requesting device's pairing code.</summary>
+    Task AcceptCloneRequestAsync(string requestId, string peerPairingCode, CancellationToken cancellationToken = default);
+
+    Task RejectCloneRequestAsync(string requestId, CancellationToken cancellationToken = default);
+
+    Task CancelCloneRequestAsync(string requestId, CancellationToken cancellationToken = default);
+
+    /// <summary>Prepares the encrypted clone and uploads it.</summary>
+    Task PrepareCloneAsync(string requestId, CancellationToken cancellationToken = default);
 }
 
 public interface IAccountPasswordRecoveryController

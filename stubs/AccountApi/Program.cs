@@ -57,6 +57,7 @@ public static class AccountApiStub
         AuthEndpoints.Map(app);
         AccountEndpoints.Map(app);
         DeviceEndpoints.Map(app);
+        CloneEndpoints.Map(app);
         return app;
     }
 

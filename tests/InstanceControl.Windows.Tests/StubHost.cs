@@ -47,7 +47,8 @@ internal sealed class StubHost : IAsyncDisposable
             Path.Combine(folder, "Bridge", "state.v1.json"),
             "1.0.0",
             address ?? Address,
-            agent ?? Agent())
+            agent ?? Agent(),
+            Worker(Path.Combine(folder, "clone-worker")))
         {
             AgentOptions = new DiscoveryAgentOptions { InitialRestartDelay = TimeSpan.FromMilliseconds(10), MaxRestartAttempts = 2 },
             SyncOptions = sync ?? new DeviceSyncOptions(),
@@ -62,6 +63,13 @@ internal sealed class StubHost : IAsyncDisposable
         AppContext.BaseDirectory,
         [Path.Combine(AppContext.BaseDirectory, "DiscoveryAgent.dll")],
         new Dictionary<string, string> { ["DISCOVERY_AGENT_STUB_ROOT"] = InstancesFolder });
+
+    /// <summary>The clone worker stand-in, keeping its keys in the given folder.</summary>
+    public static AgentProcessStartInfo Worker(string dataFolder) => new(
+        "dotnet",
+        AppContext.BaseDirectory,
+        [Path.Combine(AppContext.BaseDirectory, "CloneWorker.dll")],
+        new Dictionary<string, string> { ["CLONE_WORKER_STUB_DATA"] = dataFolder });
 
     public void AddInstance(string name, string settings = "{}")
     {
