@@ -195,6 +195,19 @@ public static class CloneEndpoints
             }
         });
 
+        app.MapGet("/stub/devices", () =>
+        {
+            lock (state.Gate)
+            {
+                return Results.Ok(state.Devices.Values.Select(device => new
+                {
+                    id = device.Id,
+                    account = device.Account.Email,
+                    instances = device.Session?.IdeInstances.Select(instance => new { instance.Id, instance.Title }) ?? [],
+                }).ToArray());
+            }
+        });
+
         app.MapPost("/stub/clone-requests", (StubCloneBody body) =>
         {
             lock (state.Gate)

@@ -640,7 +640,7 @@ public sealed class AuthenticationViewModel : ObservableObject
 				ClearPasswords();
 			}
 			_isSubmitting = false;
-			OnPropertiesChanged(nameof(IsBusy), nameof(CanSubmit), nameof(CanResendActivation), nameof(CanUseManualSignIn));
+			OnPropertiesChanged(nameof(IsBusy), nameof(CanSubmit), nameof(CanResendActivation), nameof(CanUseManualSignIn), nameof(CanDecidePendingLogin), nameof(CanCancelPendingLogin));
 		}
 	}
 
