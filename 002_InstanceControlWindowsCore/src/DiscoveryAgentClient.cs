@@ -110,18 +110,7 @@ public sealed class DiscoveryAgentClient(AgentProcessStartInfo startInfo, Discov
         }
 
         _starts++;
-        var info = new ProcessStartInfo(startInfo.FileName)
-        {
-            WorkingDirectory = startInfo.WorkingDirectory,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        foreach (var argument in startInfo.Arguments)
-            info.ArgumentList.Add(argument);
-        foreach (var (name, value) in startInfo.Environment)
-            info.Environment[name] = value;
+        var info = Redirected(startInfo);
         Process process;
         try
         {
@@ -144,6 +133,24 @@ public sealed class DiscoveryAgentClient(AgentProcessStartInfo startInfo, Discov
             throw new DiscoveryAgentException(new DiscoveryAgentError("protocol_mismatch", "The agent speaks another protocol version."));
         }
         return process;
+    }
+
+    /// <summary>An outside program's start with its standard input and output redirected.</summary>
+    internal static ProcessStartInfo Redirected(AgentProcessStartInfo startInfo)
+    {
+        var info = new ProcessStartInfo(startInfo.FileName)
+        {
+            WorkingDirectory = startInfo.WorkingDirectory,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            UseShellExecute = false,
+            CreateNoWindow = true,
+        };
+        foreach (var argument in startInfo.Arguments)
+            info.ArgumentList.Add(argument);
+        foreach (var (name, value) in startInfo.Environment)
+            info.Environment[name] = value;
+        return info;
     }
 
     private static DiscoveryAgentException StartFailed(string message) =>

@@ -77,18 +77,7 @@ public sealed class WindowsCloneWorkerClient(AgentProcessStartInfo startInfo)
 
     private async Task<JsonNode> RunAsync(object request, string expected, Action<WindowsCloneWorkerProgress>? progress, CancellationToken cancellationToken)
     {
-        var info = new ProcessStartInfo(startInfo.FileName)
-        {
-            WorkingDirectory = startInfo.WorkingDirectory,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        foreach (var argument in startInfo.Arguments)
-            info.ArgumentList.Add(argument);
-        foreach (var (name, value) in startInfo.Environment)
-            info.Environment[name] = value;
+        var info = DiscoveryAgentClient.Redirected(startInfo);
         using var process = Process.Start(info) ?? throw new InvalidOperationException("The clone worker could not be started.");
         try
         {
