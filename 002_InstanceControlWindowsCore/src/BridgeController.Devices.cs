@@ -15,6 +15,7 @@ public sealed partial class BridgeController
     private CancellationTokenSource? _productWork;
     private Task _productTasks = Task.CompletedTask;
     private SemaphoreSlim _rescanRequested = new(0, 1);
+    private readonly object _localGate = new();
     private LocalBridgeState _local = LocalBridgeState.Empty;
 
     private async Task StartProductServicesAsync()
@@ -122,8 +123,7 @@ public sealed partial class BridgeController
                 Discovery = new BridgeDiscoveryState(BridgeDiscoveryStatus.Ready, null!, false),
                 IsScanning = false,
             });
-            _local = _local with { LastSnapshot = snapshot };
-            _localState.Save(_local);
+            SaveLocal(local => local with { LastSnapshot = snapshot });
             OnSnapshotChanged();
         }
         catch (DiscoveryAgentException exception)
@@ -136,6 +136,16 @@ public sealed partial class BridgeController
                     !state.Instances.IsEmpty),
                 IsScanning = false,
             });
+        }
+    }
+
+    /// <summary>Discovery and sync both change the retained state, so each change is made and saved under one gate.</summary>
+    private void SaveLocal(Func<LocalBridgeState, LocalBridgeState> change)
+    {
+        lock (_localGate)
+        {
+            _local = change(_local);
+            _localState.Save(_local);
         }
     }
 

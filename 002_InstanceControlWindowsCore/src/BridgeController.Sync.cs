@@ -32,10 +32,7 @@ public sealed partial class BridgeController
         {
             Update(state => state with { Device = view.Device, Sync = view.Sync, LastSyncAt = view.LastSyncAt });
             if (fingerprint != _local.ServerVisibleFingerprint)
-            {
-                _local = _local with { ServerVisibleFingerprint = fingerprint };
-                _localState.Save(_local);
-            }
+                SaveLocal(local => local with { ServerVisibleFingerprint = fingerprint });
         };
         _sync = sync;
         Update(state => state with { Device = device, Sync = new BridgeSyncState(BridgeSyncStatus.Preparing, null!, 0) });
