@@ -22,14 +22,15 @@ public sealed class AccountSecurityTests
         var first = await host.SignedInAsync();
         var second = await SecondDeviceAsync(host);
         var page = new DevicesViewModel(first, null);
-        first.StateChanged += (_, state) => page.ApplyState(state);
         page.ApplyState(first.State);
 
         await page.RefreshAccountSecurityAsync();
+        page.ApplyState(first.State);
         Assert.Equal(2, page.SecuritySessions.Count);
         Assert.Contains(page.SecurityEvents, row => row.Title == "Additional sign-in check");
         var other = page.SecuritySessions.Single(row => !row.Session.Current);
         await page.RevokeAccountSessionAsync(other);
+        page.ApplyState(first.State);
 
         Assert.Single(page.SecuritySessions, row => row.CanRevoke);
         Assert.True(first.State.ProductAccessGranted);

@@ -18,12 +18,25 @@ public sealed class CloneTests
         var folder = host.NewFolder();
         var controller = await host.SignedInAsync(folder);
         var page = new DevicesViewModel(controller, null);
-        controller.StateChanged += (_, state) => page.ApplyState(state);
         await StubHost.EventuallyAsync(() => controller.State.CloneState.IsAvailable && controller.State.Discovery.Status == BridgeDiscoveryStatus.Ready, 30);
         var other = await new WindowsCloneWorkerClient(StubHost.Worker(host.NewFolder())).GetIdentityAsync(Guid.NewGuid().ToString("D"), CancellationToken.None);
         var registered = await host.Http.PostAsJsonAsync(new Uri(host.Address, "stub/devices"), new Dictionary<string, object> { ["account_email"] = StubHost.Email, ["identity"] = other });
         registered.EnsureSuccessStatusCode();
+        page.ApplyState(controller.State);
         return new Scene(host, controller, page, other, controller.State.Instances.Single().InstanceId, folder);
+    }
+
+    /// <summary>The page takes the controller's latest state, as the app's UI thread does.</summary>
+    private static async Task RefreshedAsync(Scene scene)
+    {
+        await scene.Page.RefreshCloneRequestsAsync();
+        scene.Page.ApplyState(scene.Controller.State);
+    }
+
+    private static async Task ActAsync(Scene scene, Func<DevicesViewModel, Task> action)
+    {
+        await action(scene.Page);
+        scene.Page.ApplyState(scene.Controller.State);
     }
 
     private static async Task<CloneRequestRowViewModel> RequestAsync(Scene scene)
@@ -37,7 +50,7 @@ public sealed class CloneTests
             ["database_transfer_requested"] = true,
         });
         var id = (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
-        await scene.Page.RefreshCloneRequestsAsync();
+        await RefreshedAsync(scene);
         return scene.Page.CloneRequests.Single(row => row.Id == id);
     }
 
@@ -47,9 +60,9 @@ public sealed class CloneTests
     {
         var row = await RequestAsync(scene);
         row.PeerPairingCode = scene.Other.PairingCode!;
-        await scene.Page.AcceptCloneRequestAsync(row);
+        await ActAsync(scene, page => page.AcceptCloneRequestAsync(row));
         (await scene.Host.Http.PostAsync(new Uri(scene.Host.Address, $"stub/clone-requests/{row.Id}/target-accept"), null)).EnsureSuccessStatusCode();
-        await scene.Page.RefreshCloneRequestsAsync();
+        await RefreshedAsync(scene);
         Assert.True(row.CanPrepare);
         return row;
     }
@@ -67,12 +80,12 @@ public sealed class CloneTests
         var row = await RequestAsync(scene);
         Assert.True(row.NeedsPeerPairingCode);
         row.PeerPairingCode = scene.Other.PairingCode!.ToLowerInvariant().Replace("-", " ");
-        await scene.Page.AcceptCloneRequestAsync(row);
+        await ActAsync(scene, page => page.AcceptCloneRequestAsync(row));
         Assert.Equal("pending_target_acceptance", Status(scene, row.Id));
         (await host.Http.PostAsync(new Uri(host.Address, $"stub/clone-requests/{row.Id}/target-accept"), null)).EnsureSuccessStatusCode();
-        await scene.Page.RefreshCloneRequestsAsync();
+        await RefreshedAsync(scene);
 
-        await scene.Page.PrepareCloneAsync(row);
+        await ActAsync(scene, page => page.PrepareCloneAsync(row));
 
         Assert.False(scene.Page.HasCloneMessage, scene.Page.CloneMessage);
         var stored = host.State.CloneRequests[row.Id];
@@ -93,7 +106,7 @@ public sealed class CloneTests
         row.PeerPairingCode = "ABCD";
         Assert.False(row.CanAccept);
         row.PeerPairingCode = scene.Controller.State.CloneState.LocalIdentity!.PairingCode!;
-        await scene.Page.AcceptCloneRequestAsync(row);
+        await ActAsync(scene, page => page.AcceptCloneRequestAsync(row));
 
         Assert.Equal(AppStrings.CloneAcceptFailed, scene.Page.CloneMessage);
         Assert.Equal("pending_source_acceptance", Status(scene, row.Id));
@@ -107,12 +120,12 @@ public sealed class CloneTests
         var row = await ReadyAsync(scene);
         host.State.FailChunkOnce = 1;
 
-        await scene.Page.PrepareCloneAsync(row);
+        await ActAsync(scene, page => page.PrepareCloneAsync(row));
         Assert.Equal(AppStrings.ClonePrepareFailed, scene.Page.CloneMessage);
         Assert.Equal("transfer_started", Status(scene, row.Id));
         Assert.Single(host.State.CloneRequests[row.Id].Transfer!.Chunks);
 
-        await scene.Page.PrepareCloneAsync(row);
+        await ActAsync(scene, page => page.PrepareCloneAsync(row));
         Assert.Equal("transfer_completed", Status(scene, row.Id));
     }
 
@@ -124,7 +137,7 @@ public sealed class CloneTests
         var row = await ReadyAsync(scene);
         host.State.MisreportNextMetadata = true;
 
-        await scene.Page.PrepareCloneAsync(row);
+        await ActAsync(scene, page => page.PrepareCloneAsync(row));
 
         Assert.Equal("failed", Status(scene, row.Id));
         Assert.Contains("does not add up", scene.Controller.State.CloneState.Message);
@@ -139,8 +152,8 @@ public sealed class CloneTests
         var rejected = await RequestAsync(scene);
         var cancelled = await ReadyAsync(scene);
 
-        await scene.Page.RejectCloneRequestAsync(rejected);
-        await scene.Page.CancelCloneRequestAsync(cancelled);
+        await ActAsync(scene, page => page.RejectCloneRequestAsync(rejected));
+        await ActAsync(scene, page => page.CancelCloneRequestAsync(cancelled));
 
         Assert.Equal("rejected", Status(scene, rejected.Id));
         Assert.Equal("cancelled", Status(scene, cancelled.Id));

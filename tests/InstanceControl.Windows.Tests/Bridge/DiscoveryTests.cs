@@ -20,8 +20,9 @@ public sealed class DiscoveryTests
         var folder = host.NewFolder();
         var controller = await host.SignedInAsync(folder);
         var page = new DevicesViewModel(controller, null);
-        controller.StateChanged += (_, state) => page.ApplyState(state);
         await ReadyAsync(controller);
+        // The page takes the controller's states on the test's thread, as the app's UI thread does.
+        page.ApplyState(controller.State);
 
         Assert.Equal(2, page.Instances.Count);
         var claims = controller.State.Instances.Single(instance => instance.DisplayName == "Claims QA");
@@ -31,18 +32,21 @@ public sealed class DiscoveryTests
 
         host.AddInstance("policy");
         await page.RescanAsync();
-        await StubHost.EventuallyAsync(() => page.Instances.Count == 3);
+        await StubHost.EventuallyAsync(() => { page.ApplyState(controller.State); return page.Instances.Count == 3; });
         Assert.Equal(1, page.Instances.Count(row => row.IsRunning));
 
         await controller.StopAsync();
         Assert.Equal(BridgeDiscoveryStatus.Stopped, controller.State.Discovery.Status);
         var restarted = host.Controller(folder);
         var restartedPage = new DevicesViewModel(restarted, null);
-        restarted.StateChanged += (_, state) => restartedPage.ApplyState(state);
+        BridgeAppState? retained = null;
+        restarted.StateChanged += (_, state) => retained ??= state.Instances.IsEmpty ? null : state;
         await restarted.StartAsync();
-        Assert.Equal(3, restarted.State.Instances.Length);
+        restartedPage.ApplyState(retained!);
+        Assert.Equal(3, restartedPage.Instances.Count);
         Assert.All(restartedPage.Instances, row => Assert.True(row.IsStale));
         await ReadyAsync(restarted);
+        restartedPage.ApplyState(restarted.State);
         Assert.Equal(BridgeDiscoveryStatus.Ready, restarted.State.Discovery.Status);
         Assert.All(restartedPage.Instances, row => Assert.False(row.IsStale));
     }
