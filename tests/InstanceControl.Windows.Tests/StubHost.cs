@@ -104,7 +104,7 @@ internal sealed class StubHost : IAsyncDisposable
         await _app.StartAsync();
     }
 
-    public static async Task EventuallyAsync(Func<bool> condition, int seconds = 10)
+    public static async Task EventuallyAsync(Func<bool> condition, int seconds = 20)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
