@@ -80,16 +80,13 @@ public sealed partial class DevicesViewModel
             _isPairingCodeCopied = false;
         _clone = state.CloneState;
         var localDeviceId = state.Device?.DeviceId ?? string.Empty;
-        var existing = CloneRequests.ToDictionary(row => row.Id, StringComparer.Ordinal);
-        CloneRequests.Clear();
-        foreach (var request in _clone.Requests)
-        {
-            if (existing.TryGetValue(request.Id, out var row))
-                row.Update(request, _clone, localDeviceId);
-            else
-                row = new CloneRequestRowViewModel(request, _clone, localDeviceId);
-            CloneRequests.Add(row);
-        }
+        SyncRows(
+            CloneRequests,
+            _clone.Requests,
+            row => row.Id,
+            request => request.Id,
+            request => new CloneRequestRowViewModel(request, _clone, localDeviceId),
+            (row, request) => row.Update(request, _clone, localDeviceId));
         OnPropertiesChanged(
             nameof(IsCloneAvailable),
             nameof(PairingCode),

@@ -192,16 +192,40 @@ public sealed partial class DevicesViewModel : ObservableObject
     private void SyncInstances(BridgeAppState state)
     {
         var isStale = state.Discovery.IsStale;
-        var existing = Instances.ToDictionary(row => row.Id, StringComparer.Ordinal);
-        Instances.Clear();
-        foreach (var instance in state.Instances)
+        SyncRows(
+            Instances,
+            state.Instances,
+            row => row.Id,
+            instance => instance.InstanceId,
+            instance => new InstanceRowViewModel(instance, isStale),
+            (row, instance) => row.Update(instance, isStale));
+    }
+
+    /// <summary>
+    /// Updates the rows whose id is still there in place, and replaces the list's contents only when
+    /// its members or their order change, so a bound list keeps its rows (and their inputs) across states.
+    /// </summary>
+    private static void SyncRows<TRow, TItem>(
+        ObservableCollection<TRow> rows,
+        IEnumerable<TItem> items,
+        Func<TRow, string> rowId,
+        Func<TItem, string> itemId,
+        Func<TItem, TRow> create,
+        Action<TRow, TItem> update)
+    {
+        var existing = rows.ToDictionary(rowId, StringComparer.Ordinal);
+        var next = items.Select(item =>
         {
-            if (existing.TryGetValue(instance.InstanceId, out var row))
-                row.Update(instance, isStale);
-            else
-                row = new InstanceRowViewModel(instance, isStale);
-            Instances.Add(row);
-        }
+            if (!existing.TryGetValue(itemId(item), out var row))
+                return create(item);
+            update(row, item);
+            return row;
+        }).ToList();
+        if (rows.SequenceEqual(next))
+            return;
+        rows.Clear();
+        foreach (var row in next)
+            rows.Add(row);
     }
 
     partial void ApplyCloneState(BridgeAppState state);
