@@ -223,7 +223,8 @@ public sealed partial class BridgeController :
         lock (_gate)
         {
             next = change(_state);
-            if (ReferenceEquals(next, _state))
+            // An unchanged state (a repeated heartbeat, a flag already off) raises nothing.
+            if (next == _state)
                 return;
             _state = next;
             // Raised inside the gate so that listeners see the states in order.
