@@ -665,7 +665,7 @@ public sealed class AuthenticationViewModel : ObservableObject
 		finally
 		{
 			_isSubmitting = false;
-			OnPropertiesChanged(nameof(IsBusy), nameof(CanUseManualSignIn));
+			OnPropertiesChanged(nameof(IsBusy), nameof(CanSubmit), nameof(CanResendActivation), nameof(CanUseManualSignIn));
 		}
 	}
 

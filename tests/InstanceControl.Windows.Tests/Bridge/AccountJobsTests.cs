@@ -48,7 +48,15 @@ public sealed class AccountJobsTests
         Assert.False(controller.State.IsAuthenticated);
 
         Assert.True(await controller.CreateAccountAsync(NewEmail, StubHost.Password, acknowledgement));
-        await controller.CancelRegistrationContinuationForManualSignInAsync();
+        var viewModel = new AuthenticationViewModel(controller);
+        viewModel.ShowCreateAccount();
+        viewModel.ApplyState(controller.State);
+        controller.StateChanged += (_, state) => viewModel.ApplyState(state);
+        var canSubmit = false;
+        viewModel.PropertyChanged += (_, change) => canSubmit = change.PropertyName == nameof(viewModel.CanSubmit) ? viewModel.CanSubmit : canSubmit;
+        await viewModel.UseManualSignInAsync();
+        Assert.True(canSubmit);
+        Assert.False(viewModel.IsCreatingAccount);
         await host.OpenAsync(host.LastMail(NewEmail).Link!);
         await Task.Delay(1500);
         Assert.Null(controller.State.RegistrationActivation);
