@@ -48,8 +48,6 @@ public static class CloneEndpoints
                 if (!identity.IsValid() || !identity.DeviceId.Equals(id, StringComparison.OrdinalIgnoreCase) || identity.PairingCode is not null)
                     return error(422, "invalid_identity");
                 var device = Device(state, session.Account, id, null);
-                if (device is null)
-                    return error(409, "device_conflict");
                 device.TransferIdentity = identity;
                 return Results.Ok(DeviceEndpoints.Project(device, session));
             }
@@ -188,8 +186,6 @@ public static class CloneEndpoints
                 if (!state.Accounts.TryGetValue(body.AccountEmail, out var account) || !body.Identity.IsValid())
                     return Results.BadRequest(new { error = "unknown account or invalid identity" });
                 var device = Device(state, account, body.Identity.DeviceId, body.DisplayName ?? "Other device");
-                if (device is null)
-                    return Results.Conflict(new { error = "device_conflict" });
                 device.TransferIdentity = body.Identity.WithoutPairingCode();
                 return Results.Ok(new { device_id = device.Id });
             }
@@ -264,10 +260,10 @@ public static class CloneEndpoints
 
     private static bool Same(string left, string right) => left.Equals(right, StringComparison.OrdinalIgnoreCase);
 
-    private static StubDevice? Device(StubState state, StubAccount account, string id, string? displayName)
+    private static StubDevice Device(StubState state, StubAccount account, string id, string? displayName)
     {
-        if (state.Devices.TryGetValue(id, out var existing))
-            return existing.Account == account ? existing : null;
+        if (state.DeviceOf(account, id) is { } existing)
+            return existing;
         var device = new StubDevice
         {
             Id = id.ToLowerInvariant(),

@@ -41,9 +41,7 @@ public static class DeviceEndpoints
             {
                 if (AuthEndpoints.Authenticate(state, context) is not { } session)
                     return error(401, "unauthorized");
-                if (state.Devices.TryGetValue(id, out var existing) && existing.Account != session.Account)
-                    return error(409, "device_conflict");
-                var device = existing ?? new StubDevice { Id = id.ToLowerInvariant(), Account = session.Account, Registration = body.Clone() };
+                var device = state.DeviceOf(session.Account, id) ?? new StubDevice { Id = id.ToLowerInvariant(), Account = session.Account, Registration = body.Clone() };
                 device.Registration = body.Clone();
                 device.LastSeenAt = DateTimeOffset.UtcNow;
                 state.Devices[id] = device;

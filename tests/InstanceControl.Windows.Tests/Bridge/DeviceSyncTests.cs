@@ -70,6 +70,21 @@ public sealed class DeviceSyncTests
     }
 
     [Fact]
+    public async Task ThisDeviceSignedInToAnotherAccountSyncsForThatAccount()
+    {
+        const string other = "other@example.com";
+        await using var host = await StubHost.StartAsync(new AccountApiStubOptions { Accounts = [(StubHost.Email, StubHost.Password), (other, StubHost.Password)] });
+        var controller = await SignedInAsync(host);
+        await StubHost.EventuallyAsync(() => controller.State.CloneState.IsAvailable);
+        await controller.SignOutAsync();
+
+        await controller.SignInAsync(other, StubHost.Password);
+
+        await StubHost.EventuallyAsync(() => controller.State.Sync.Status == BridgeSyncStatus.Active && controller.State.CloneState.IsAvailable);
+        Assert.Equal(other, host.State.Devices[controller.State.Device!.DeviceId].Account.Email);
+    }
+
+    [Fact]
     public async Task LostServiceShowsOfflineCountsFailuresAndRecovers()
     {
         await using var host = await StubHost.StartAsync();
