@@ -159,7 +159,7 @@ public static class AuthEndpoints
                 if (!state.ActivationTokens.Remove(token, out var account))
                     return Results.Text("This activation link is not valid.\n", statusCode: 404);
                 account.Activated = true;
-                return Results.Text("Your Instance Control account is activated. You can return to the app.\n");
+                return Results.Text("Your account is activated. You can return to the app.\n");
             }
         });
 
@@ -302,6 +302,6 @@ public static class AuthEndpoints
         var token = StubState.NewToken();
         state.ActivationTokens[token] = account;
         var link = $"{context.Request.Scheme}://{context.Request.Host}/v1/auth/activate?token={token}";
-        state.Send(new OutboxMail(account.Email, "Activate your Instance Control account", $"Open {link} to activate your account.", Link: link));
+        state.Send(new OutboxMail(account.Email, "Activate your account", $"Open {link} to activate your account.", Link: link));
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Instance Control account service: a plain ASP.NET Core app bound to 127.0.0.1,
+// Stand-in for the account service: a plain ASP.NET Core app bound to 127.0.0.1,
 // holding everything in memory. It "sends" mail by printing it and keeping it in an outbox that
 // runs and tests can read (GET /stub/outbox, or AccountApiStub.State in a test). It is not the
 // real service; it answers consistently enough for the app's own checks to pass.
