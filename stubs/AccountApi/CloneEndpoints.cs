@@ -22,6 +22,9 @@ public sealed class StubCloneRequest
     public StubCloneTransfer? Transfer { get; set; }
     public byte[]? Ciphertext { get; set; }
 
+    public bool Involves(string deviceId) =>
+        deviceId.Equals(Request.SourceDeviceId, StringComparison.OrdinalIgnoreCase) || deviceId.Equals(Request.TargetDeviceId, StringComparison.OrdinalIgnoreCase);
+
     public void Move(string status, Func<AccountDeviceCloneRequest, AccountDeviceCloneRequest>? change = null) =>
         Request = (change?.Invoke(Request) ?? Request) with { Status = status, UpdatedAt = DateTimeOffset.UtcNow.ToString("O") };
 }
@@ -60,7 +63,7 @@ public static class CloneEndpoints
                 if (AuthEndpoints.Authenticate(state, context) is not { } session)
                     return error(401, "unauthorized");
                 return Results.Ok(new AccountDeviceCloneRequestListResponse(state.CloneRequests.Values
-                    .Where(item => item.Account == session.Account && (Same(item.Request.SourceDeviceId, id) || Same(item.Request.TargetDeviceId, id)))
+                    .Where(item => item.Account == session.Account && item.Involves(id))
                     .Select(item => item.Request)
                     .OrderByDescending(request => request.CreatedAt, StringComparer.Ordinal)
                     .Take(limit ?? 64)
@@ -279,7 +282,7 @@ public static class CloneEndpoints
         AuthEndpoints.Authenticate(state, context) is { } session
         && state.CloneRequests.TryGetValue(id, out var item)
         && item.Account == session.Account
-        && (Same(item.Request.SourceDeviceId, deviceId) || Same(item.Request.TargetDeviceId, deviceId))
+        && item.Involves(deviceId)
             ? item
             : null;
 
