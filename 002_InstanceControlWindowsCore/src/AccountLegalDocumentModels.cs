@@ -176,7 +176,7 @@ public sealed class AccountLegalDocumentMetadata
             && !string.IsNullOrEmpty(uri.Host)
             && string.IsNullOrEmpty(uri.UserInfo);
         var safeMailto = uri.Scheme.Equals(Uri.UriSchemeMailto, StringComparison.OrdinalIgnoreCase)
-            && string.IsNullOrEmpty(uri.Host)
+            && !string.IsNullOrEmpty(uri.Host)
             && string.IsNullOrEmpty(uri.Query)
             && string.IsNullOrEmpty(uri.Fragment)
             && uri.OriginalString["mailto:".Length..].Contains('@')

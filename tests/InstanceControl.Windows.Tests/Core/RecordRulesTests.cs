@@ -13,6 +13,7 @@ public sealed class RecordRulesTests
         Assert.Throws<ArgumentException>(() => new AccountLegalDocumentMetadata("Terms of Use", "t1", "https://solnetia.com/instance-control/terms/", new string('0', 64), "Body.\n"));
         Assert.Throws<ArgumentException>(() => TestData.Document("Terms of Use", "terms", "t1", "No newline"));
         Assert.Throws<ArgumentException>(() => TestData.Document("Terms of Use", "terms", "t1", "See [x](http://example.com).\n"));
+        Assert.Equal("See [us](mailto:legal@example.com).\n", TestData.Document("Terms of Use", "terms", "t1", "See [us](mailto:legal@example.com).\n").BodyMarkdown);
         Assert.Throws<ArgumentException>(() => TestData.Document("Terms of Use", "terms", ".t1"));
         Assert.Throws<ArgumentException>(() => new AccountLegalDocumentMetadata("Terms of Use", "t1", "https://example.com/instance-control/terms/", AccountLegalDocumentMetadata.Sha256("B\n"), "B\n"));
     }
