@@ -20,4 +20,4 @@ if ! curl -sf "${INSTANCE_CONTROL_ACCOUNT_API_URL}v1/legal/documents" >/dev/null
     sleep 0.2
   done
 fi
-exec dotnet 001_InstanceControlWindowsApp/bin/Debug/net10.0/InstanceControl.Windows.App.dll "$@"
+exec dotnet InstanceControl.Windows.App/bin/Debug/net10.0/InstanceControl.Windows.App.dll "$@"
