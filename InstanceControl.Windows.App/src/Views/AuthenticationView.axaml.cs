@@ -156,8 +156,8 @@ public partial class AuthenticationView : UserControl
                 // Six or more digits means a full code was pasted, so it fills every box from the
                 // first; fewer digits fill forward from the edited box. Pasting "12 34 56" into
                 // box 3 gives digits "123456" and writes boxes 0 to 5.
-                var startIndex = digits.Length >= 6 ? 0 : index;
-                if (startIndex == 0 && digits.Length >= 6)
+                var startIndex = digits.Length >= AccountPendingLoginEmailCode.Length ? 0 : index;
+                if (startIndex == 0 && digits.Length >= AccountPendingLoginEmailCode.Length)
                 {
                     foreach (var pendingInput in inputs)
                     {
@@ -167,7 +167,7 @@ public partial class AuthenticationView : UserControl
 
                 // Clamp to the boxes left after startIndex so indexing never passes box 5: three
                 // digits typed into box 4 write only boxes 4 and 5.
-                var digitCount = Math.Min(digits.Length, 6 - startIndex);
+                var digitCount = Math.Min(digits.Length, AccountPendingLoginEmailCode.Length - startIndex);
                 for (var offset = 0; offset < digitCount; offset++)
                 {
                     inputs[startIndex + offset].Text = digits[offset].ToString();
@@ -175,7 +175,7 @@ public partial class AuthenticationView : UserControl
 
                 // Focus goes to the box after the last one written, capped at the final box: two
                 // digits from box 1 leave focus on box 3, and a full code leaves it on box 5.
-                focusIndex = Math.Min(startIndex + digitCount, 5);
+                focusIndex = Math.Min(startIndex + digitCount, AccountPendingLoginEmailCode.Length - 1);
             }
 
             UpdatePendingConfirmationCode(inputs);
@@ -204,7 +204,7 @@ public partial class AuthenticationView : UserControl
             return;
         }
 
-        if (e.Key == Key.Right && index < 5)
+        if (e.Key == Key.Right && index < AccountPendingLoginEmailCode.Length - 1)
         {
             e.Handled = true;
             inputs[index + 1].Focus();
@@ -478,7 +478,7 @@ public partial class AuthenticationView : UserControl
             return false;
         }
 
-        return index is >= 0 and < 6;
+        return index is >= 0 and < AccountPendingLoginEmailCode.Length;
     }
 
     /// <summary>
